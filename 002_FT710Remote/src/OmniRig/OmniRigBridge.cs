@@ -443,8 +443,8 @@ internal sealed class OmniRigBridge : IDisposable
         bool onB = replies.TryGetValue("VS", out var vs) && vs.Length >= 4 && vs[2] == '1';
         bool tx = replies.TryGetValue("FT", out var ft) && ft.Length >= 4 && ft[2] == '1';
         // VS picks the receiving VFO and FT the transmitting one; for example VS1 with FT1 maps to
-        // 0x200, the same pair SetVfo sends for 0x200.
-        int vfo = onB ? (tx ? 0x200 : 0x400) : (tx ? 0x100 : 0x80);
+        // 0x400, the same pair SetVfo sends for 0x400 ("VS1;FT3;" reads back as FT1).
+        int vfo = onB ? (tx ? 0x400 : 0x200) : (tx ? 0x100 : 0x80);
         int split = tx ? 0x8000 : 0x10000;
         int tx2 = replies.TryGetValue("TX", out var txr) && txr.Length >= 4 && txr[2] != '0' ? 0x400000 : 0x200000;
 
