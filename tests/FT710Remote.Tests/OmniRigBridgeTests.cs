@@ -137,7 +137,7 @@ public class OmniRigBridgeTests
     }
 
     [Fact]
-    public void SendCustomGetsTheReplyUpToItsReplyEnd()
+    public async Task SendCustomGetsTheReplyUpToItsReplyEnd()
     {
         using var peer = new CatPeer();
         using var bridge = new OmniRigBridge(peer.Port);
@@ -145,12 +145,11 @@ public class OmniRigBridgeTests
 
         bridge.SendCustom("FB;"u8.ToArray(), 0, ";", (_, bytes) => reply.SetResult(Encoding.ASCII.GetString(bytes)));
 
-        Assert.True(reply.Task.Wait(10_000));
-        Assert.Equal("FB007074000;", reply.Task.Result);
+        Assert.Equal("FB007074000;", await reply.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
-    public void WhenThePeerClosesTheRigIsNotRespondingAndQueuedRequestsCompleteEmpty()
+    public async Task WhenThePeerClosesTheRigIsNotRespondingAndQueuedRequestsCompleteEmpty()
     {
         var peer = new CatPeer();
         using var bridge = new OmniRigBridge(peer.Port);
@@ -164,8 +163,7 @@ public class OmniRigBridgeTests
         Assert.Equal(RigStatus.NotResponding, bridge.Status);
         var reply = new TaskCompletionSource<byte[]>();
         bridge.SendCustom("FA;"u8.ToArray(), 0, ";", (_, bytes) => reply.SetResult(bytes));
-        Assert.True(reply.Task.Wait(10_000));
-        Assert.Empty(reply.Task.Result);
+        Assert.Empty(await reply.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
