@@ -25,9 +25,10 @@ public static class MacroStore
     /// <summary>The stored macros; empty buttons when there is no file or it cannot be read.</summary>
     public static Data Load()
     {
+        var path = FilePath;
         try
         {
-            if (File.Exists(FilePath) && JsonSerializer.Deserialize<Data>(File.ReadAllText(FilePath)) is { } data)
+            if (File.Exists(path) && JsonSerializer.Deserialize<Data>(File.ReadAllText(path)) is { } data)
                 return data;
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException) { }
@@ -37,8 +38,9 @@ public static class MacroStore
 
     public static void Save(Data data)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath)!);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(data));
+        var path = FilePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(data));
     }
 
     /// <summary>
