@@ -12,15 +12,17 @@ namespace FT710Remote.Tests;
 /// </summary>
 public sealed class CatPeer : IDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly TcpListener _listener;
     private TcpClient? _connection;
     private long _freqA = 14_074_000, _freqB = 7_074_000;
     private int _receiveOnB, _transmitOnB, _pitchStep = 50;
     private char _mode = '2';
     public int Port { get; }
 
-    public CatPeer()
+    /// <summary>Listens on the given port, or on a free one when it is 0.</summary>
+    public CatPeer(int port = 0)
     {
+        _listener = new TcpListener(IPAddress.Loopback, port);
         _listener.Start();
         Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
         new Thread(Serve) { IsBackground = true }.Start();
@@ -95,13 +97,24 @@ public class OmniRigBridgeTests
         }
     }
 
+    /// <summary>
+    /// A loopback port with nothing listening: a bridge made on it stays NotResponding and raises
+    /// nothing until a CatPeer starts there, so its handlers can be attached first.
+    /// </summary>
+    private static int FreePort()
+    {
+        using var probe = new CatPeer();
+        return probe.Port;
+    }
+
     [Fact]
     public void TheBridgeGoesOnlineAndShowsThePeersState()
     {
-        using var peer = new CatPeer();
+        var port = FreePort();
         var statusChanges = 0;
-        using var bridge = new OmniRigBridge(peer.Port);
+        using var bridge = new OmniRigBridge(port);
         bridge.StatusChanged += () => Interlocked.Increment(ref statusChanges);
+        using var peer = new CatPeer(port);
 
         WaitFor(() => bridge.Status == RigStatus.Online && bridge.State != null, "Online");
 
@@ -113,11 +126,14 @@ public class OmniRigBridgeTests
     [Fact]
     public void EachSetterComesBackInStateWithItsChangeMask()
     {
-        using var peer = new CatPeer();
-        using var bridge = new OmniRigBridge(peer.Port);
+        var port = FreePort();
+        using var bridge = new OmniRigBridge(port);
         var changes = new ConcurrentQueue<int>();
         bridge.ParamsChanged += changes.Enqueue;
-        WaitFor(() => bridge.Status == RigStatus.Online, "Online");
+        using var peer = new CatPeer(port);
+        // The first poll's full redraw comes just after Online; it is awaited so that it cannot
+        // stand in for a setter's change below.
+        WaitFor(() => !changes.IsEmpty, "the first poll");
 
         void Check(Action set, int mask, Func<OmniRigBridge.Snapshot, bool> applied, string what)
         {
