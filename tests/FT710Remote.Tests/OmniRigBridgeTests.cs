@@ -18,6 +18,8 @@ public sealed class CatPeer : IDisposable
     private int _receiveOnB, _transmitOnB, _pitchStep = 50;
     private char _mode = '2';
     public int Port { get; }
+    /// <summary>While set, the radio takes commands but answers none, and the connection stays open.</summary>
+    public volatile bool Silent;
 
     /// <summary>Listens on the given port, or on a free one when it is 0.</summary>
     public CatPeer(int port = 0)
@@ -40,7 +42,7 @@ public sealed class CatPeer : IDisposable
                 for (int b; (b = stream.ReadByte()) >= 0;)
                 {
                     if (b != ';') { command.Append((char)b); continue; }
-                    if (Answer(command.ToString()) is { } answer) stream.Write(Encoding.ASCII.GetBytes(answer));
+                    if (Answer(command.ToString()) is { } answer && !Silent) stream.Write(Encoding.ASCII.GetBytes(answer));
                     command.Clear();
                 }
             }
@@ -58,6 +60,8 @@ public sealed class CatPeer : IDisposable
                 // VFO, tone and shift fields left at zero: 28 characters with the ';'.
                 return $"IF001{(_receiveOnB == 1 ? _freqB : _freqA):D9}+000000{_mode}00000;";
             case "ID": return "ID0000;";
+            // Powering off drops the connection.
+            case "PS": throw new IOException("The radio is off.");
             case "FA" when value == "": return $"FA{_freqA:D9};";
             case "FA": _freqA = long.Parse(value); return null;
             case "FB" when value == "": return $"FB{_freqB:D9};";
@@ -87,9 +91,9 @@ public sealed class CatPeer : IDisposable
 
 public class OmniRigBridgeTests
 {
-    private static void WaitFor(Func<bool> condition, string what)
+    private static void WaitFor(Func<bool> condition, string what, int seconds = 10)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "Timed out waiting for " + what);
@@ -145,8 +149,9 @@ public class OmniRigBridgeTests
 
         Check(() => bridge.SetFreqA(7_100_000), 0x02 | 0x04, s => s.FreqA == 7_100_000 && s.Freq == 7_100_000, "VFO A");
         Check(() => bridge.SetMode(0x800000), 0x800000, s => s.Mode == 0x800000, "mode");
+        // Split is on while the receiving and transmitting VFOs differ.
         foreach (var vfo in new[] { 0x100, 0x200, 0x400, 0x80 })
-            Check(() => bridge.SetVfo(vfo), vfo, s => s.Vfo == vfo, $"VFO mask {vfo:X}");
+            Check(() => bridge.SetVfo(vfo), vfo, s => s.Vfo == vfo && s.Split == (vfo is 0x100 or 0x200 ? 0x8000 : 0x10000), $"VFO mask {vfo:X}");
         Check(() => bridge.SetSplit(0x8000), 0x8000, s => s.Split == 0x8000, "split on");
         Check(() => bridge.SetSplit(0x10000), 0x10000, s => s.Split == 0x10000, "split off");
         Check(() => bridge.SetPitch(700), 0x10, s => s.Pitch == 700, "pitch");
@@ -179,6 +184,35 @@ public class OmniRigBridgeTests
         Assert.Equal(RigStatus.NotResponding, bridge.Status);
         var reply = new TaskCompletionSource<byte[]>();
         bridge.SendCustom("FA;"u8.ToArray(), 0, ";", (_, bytes) => reply.SetResult(bytes));
+        Assert.Empty(await reply.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task WhenTheRigStopsAnsweringOnAnOpenShareItIsNotRespondingAndRawRequestsComplete()
+    {
+        using var peer = new CatPeer();
+        using var bridge = new OmniRigBridge(peer.Port);
+        WaitFor(() => bridge.Status == RigStatus.Online, "Online");
+
+        peer.Silent = true;
+
+        // A missed poll, then two failed resyncs: about 9 s.
+        WaitFor(() => bridge.Status == RigStatus.NotResponding, "NotResponding", 30);
+        var reply = new TaskCompletionSource<byte[]>();
+        bridge.SendCustom("FA;"u8.ToArray(), 0, ";", (_, bytes) => reply.SetResult(bytes));
+        Assert.Empty(await reply.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+    }
+
+    [Fact]
+    public async Task ARawRequestWhoseConnectionClosesMidDialogStillCompletes()
+    {
+        using var peer = new CatPeer();
+        using var bridge = new OmniRigBridge(peer.Port);
+        WaitFor(() => bridge.Status == RigStatus.Online, "Online");
+        var reply = new TaskCompletionSource<byte[]>();
+
+        bridge.SendCustom("PS0;"u8.ToArray(), 0, ";", (_, bytes) => reply.SetResult(bytes));
+
         Assert.Empty(await reply.Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 

@@ -205,12 +205,16 @@ internal sealed class OmniRigBridge : IDisposable
                         _custom.Enqueue(custom);
                         break;
                     }
-                    RunCustom(custom);
+                    // A dialog cut off by a closing share completes with no bytes, as DropPending does.
+                    try { RunCustom(custom); }
+                    catch { try { custom.Done(custom.Command, Array.Empty<byte>()); } catch { } throw; }
                 }
                 // Polling is skipped until resync succeeds, since a misaligned stream would mix
-                // stale replies into the snapshot.
+                // stale replies into the snapshot. A failed resync counts as a missed poll, and a
+                // rig that is not responding fails the queued raw dialogs.
                 if (_resync && !Resync())
                 {
+                    if (++_missedPolls >= 3) { DropPending(); SetStatus(RigStatus.NotResponding); }
                     _wake.WaitOne(PollIntervalMs);
                     continue;
                 }
@@ -445,7 +449,8 @@ internal sealed class OmniRigBridge : IDisposable
         // VS picks the receiving VFO and FT the transmitting one; for example VS1 with FT1 maps to
         // 0x400, the same pair SetVfo sends for 0x400 ("VS1;FT3;" reads back as FT1).
         int vfo = onB ? (tx ? 0x400 : 0x200) : (tx ? 0x100 : 0x80);
-        int split = tx ? 0x8000 : 0x10000;
+        // Split is on while the transmitting VFO is not the receiving one.
+        int split = onB != tx ? 0x8000 : 0x10000;
         int tx2 = replies.TryGetValue("TX", out var txr) && txr.Length >= 4 && txr[2] != '0' ? 0x400000 : 0x200000;
 
         int mode = replies.TryGetValue("MD", out var md) && md.Length >= 5 ? ModeFromCode(md[3]) : 1;
@@ -517,10 +522,9 @@ internal sealed class OmniRigBridge : IDisposable
     {
         _stop = true;
         _wake.Set();
-        // The join is capped at 2 s. A long read or connect attempt can outlast it, so the thread
-        // may still be running when the event is disposed.
-        _thread.Join(2000);
-        _wake.Dispose();
+        // The join is capped at 2 s. A long read or connect attempt can outlast it; the event is
+        // then left to the finalizer, since the thread still waits on it.
+        if (_thread.Join(2000)) _wake.Dispose();
     }
 
     /// <summary>The rig state one batched poll produced, translated to Omni-Rig parameter masks.</summary>
