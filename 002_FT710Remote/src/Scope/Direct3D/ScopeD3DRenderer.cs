@@ -1041,7 +1041,7 @@ public sealed class ScopeD3DRenderer : IDisposable
     private void UpdateFlashEnvelope(ScopeRenderState state, float now)
     {
         var effects = ScopeEffectSetting.Current;
-        if (!effects.LightningEnabled) { _flashEnvelope = 0; _flashLastNow = now; return; }
+        if (!effects.LightningEnabled) { _flashEnvelope = 0; _flashLastNow = 0; return; }
         float range = Math.Max(.1f, state.LevelHigh - state.LevelLow);
         float level = 0;
         for (int bin = 0; bin < ScopeRenderSegments.MaximumBins; bin++)
