@@ -210,8 +210,8 @@ internal sealed class OmniRigBridge : IDisposable
                     catch { try { custom.Done(custom.Command, Array.Empty<byte>()); } catch { } throw; }
                 }
                 // Polling is skipped until resync succeeds, since a misaligned stream would mix
-                // stale replies into the snapshot. A failed resync counts as a missed poll, and a
-                // rig that is not responding fails the queued raw dialogs.
+                // stale replies into the snapshot. A failed resync counts as a missed poll; once the
+                // rig is not responding, queued work is failed as while disconnected.
                 if (_resync && !Resync())
                 {
                     if (++_missedPolls >= 3) { DropPending(); SetStatus(RigStatus.NotResponding); }
