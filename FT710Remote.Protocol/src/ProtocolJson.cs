@@ -1,20 +1,14 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace FT710Remote.Protocol;
 
-/// <summary>
-/// Byte-sized so the value fits in one header byte of a binary packet.
-/// </summary>
-public enum BinaryChannel : byte
+public static class ProtocolJson
 {
-	Audio = 1,
-	Scope = 2
-}
-
-public enum BinaryPacketKind : byte
-{
-	RxAudio = 1,
-	TxAudio = 2,
-	ScopeFrame = 3
+    /// <summary>
+    /// Web defaults give camelCase names; null properties are left out, so an unset StationId is
+    /// not sent at all.
+    /// </summary>
+    public static readonly System.Text.Json.JsonSerializerOptions Options = new(System.Text.Json.JsonSerializerDefaults.Web)
+    {
+        PropertyNameCaseInsensitive = true,
+        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+    };
 }
