@@ -28,15 +28,15 @@ public static class MessageTypes
 	public const string DirectPair = "direct.remote.pair";
 	public const string DirectAuthenticate = "direct.remote.authenticate";
 	public const string DirectSession = "direct.remote.session";
+	/// <summary>
+	/// Rejoin names are split between remote.* sent by the remote and station.* handled on the
+	/// station side, so the prefix carries direction.
+	/// </summary>
 	public const string RemoteRejoin = "remote.rejoin";
 	public const string RejoinChallenge = "remote.rejoin.challenge";
 	public const string RejoinProof = "remote.rejoin.proof";
 	public const string RejoinRequest = "station.rejoin.request";
 	public const string RejoinDecision = "station.rejoin.decision";
 	public const string PairingGrant = "station.pairing.grant";
-	/// <summary>
-	/// Rejoin names are split between remote.* sent by the remote and station.* handled on the
-	/// station side, so the prefix carries direction.
-	/// </summary>
 	public const string CwKey = "cw.key";
 }
