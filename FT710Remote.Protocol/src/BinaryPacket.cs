@@ -52,7 +52,7 @@ public static class BinaryPacketCodec
         var length = BinaryPrimitives.ReadInt32LittleEndian(span[20..]);
         // Payload is capped at 131072 bytes and must fill the buffer exactly, so trailing bytes or
         // a short read are rejected; e.g. a 100-byte payload needs exactly 124 bytes.
-        if (length is < 0 or > 131072 || bytes.Length != HeaderSize + length)
+        if (length is < 0 or > ProtocolConstants.MaximumMediaMessageBytes || bytes.Length != HeaderSize + length)
         {
             return false;
         }

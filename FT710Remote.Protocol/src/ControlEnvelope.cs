@@ -14,7 +14,7 @@ public sealed record ControlEnvelope(
     /// to round-trip.
     /// </summary>
     public static ControlEnvelope Create<T>(string type, T value, long id = 0) =>
-        new(1, type, id, JsonSerializer.SerializeToElement(value, ProtocolJson.Options));
+        new(ProtocolConstants.Version, type, id, JsonSerializer.SerializeToElement(value, ProtocolJson.Options));
 
     /// <summary>
     /// Returns null when the data element is JSON null.
