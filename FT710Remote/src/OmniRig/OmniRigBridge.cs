@@ -445,19 +445,19 @@ internal sealed class OmniRigBridge : IDisposable
         int freqB = replies.TryGetValue("FB", out var fb) && fb.Length == 12 ? ParseInt(fb, 2, 9) : 0;
 
         bool onB = replies.TryGetValue("VS", out var vs) && vs.Length >= 4 && vs[2] == '1';
-        bool tx = replies.TryGetValue("FT", out var ft) && ft.Length >= 4 && ft[2] == '1';
+        bool txOnB = replies.TryGetValue("FT", out var ft) && ft.Length >= 4 && ft[2] == '1';
         // VS picks the receiving VFO and FT the transmitting one; for example VS1 with FT1 maps to
         // 0x400, the same pair SetVfo sends for 0x400 ("VS1;FT3;" reads back as FT1).
-        int vfo = onB ? (tx ? 0x400 : 0x200) : (tx ? 0x100 : 0x80);
+        int vfo = onB ? (txOnB ? 0x400 : 0x200) : (txOnB ? 0x100 : 0x80);
         // Split is on while the transmitting VFO is not the receiving one.
-        int split = onB != tx ? 0x8000 : 0x10000;
-        int tx2 = replies.TryGetValue("TX", out var txr) && txr.Length >= 4 && txr[2] != '0' ? 0x400000 : 0x200000;
+        int split = onB != txOnB ? 0x8000 : 0x10000;
+        int transmit = replies.TryGetValue("TX", out var txr) && txr.Length >= 4 && txr[2] != '0' ? 0x400000 : 0x200000;
 
         int mode = replies.TryGetValue("MD", out var md) && md.Length >= 5 ? ModeFromCode(md[3]) : 1;
         // This inverts SetPitch: "KP40;" gives 40*10 + 300 = 700 Hz.
         int pitch = replies.TryGetValue("KP", out var kp) && kp.Length >= 5 ? ParseInt(kp, 2, 2) * 10 + 300 : 0;
 
-        return new Snapshot(freq, freqA, freqB, pitch, ritOffset, rit, xit, vfo, split, tx2, mode);
+        return new Snapshot(freq, freqA, freqB, pitch, ritOffset, rit, xit, vfo, split, transmit, mode);
     }
 
     /// <summary>
