@@ -1,17 +1,15 @@
-using Vortice.Direct3D11; using Vortice.DXGI; using Core=SharpGen.Runtime;
+using Vortice.Direct3D11; using Vortice.DXGI;
 using System.IO; using System.IO.Compression; using System.Numerics; using System.Runtime.InteropServices; using System.Reflection; using Vortice.Mathematics;
-using ComputeContext = Vortice.Direct2D1.ID2D1DeviceContext;
 using Dw = Vortice.DirectWrite.DWrite;
 using FeatureLevel = Vortice.Direct3D.FeatureLevel;
-using FtRect = System.Drawing.RectangleF;
-using GraphicsContext = Vortice.Direct2D1.ID2D1DeviceContext;
+using RectangleF = System.Drawing.RectangleF;
 using Vortice.Direct2D1;
-using DWriteStyle = Vortice.DirectWrite.FontStyle;
-using DWriteText = Vortice.DirectWrite.TextAlignment;
-using DWriteFormat = Vortice.DirectWrite.IDWriteTextFormat;
-using DWriteFont = Vortice.DirectWrite.FontWeight;
-using DWriteParagraph = Vortice.DirectWrite.ParagraphAlignment;
-using DWriteStretch = Vortice.DirectWrite.FontStretch;
+using DWriteFontStyle = Vortice.DirectWrite.FontStyle;
+using DWriteTextAlignment = Vortice.DirectWrite.TextAlignment;
+using DWriteTextFormat = Vortice.DirectWrite.IDWriteTextFormat;
+using DWriteFontWeight = Vortice.DirectWrite.FontWeight;
+using DWriteParagraphAlignment = Vortice.DirectWrite.ParagraphAlignment;
+using DWriteFontStretch = Vortice.DirectWrite.FontStretch;
 using DWriteFactory = Vortice.DirectWrite.IDWriteFactory;
 using DWriteFactoryType = Vortice.DirectWrite.FactoryType;
 using D2DBitmap = Vortice.Direct2D1.ID2D1Bitmap1;
@@ -39,7 +37,6 @@ using SwapChainFlags = Vortice.DXGI.SwapChainFlags;
 using SwapChainFullscreenDescription = Vortice.DXGI.SwapChainFullscreenDescription;
 using SwapEffect = Vortice.DXGI.SwapEffect;
 using Texture2DDescription = Vortice.Direct3D11.Texture2DDescription;
-using TextInt = System.Numerics.Vector2;
 
 namespace FT710Remote.Scope.Direct3D;
 
@@ -74,7 +71,7 @@ public sealed class ScopeD3DRenderer : IDisposable
     private ScopeHistoryBuffer.Row _previousHistoryMetadata;
     private long _previousHistorySequence;
     private readonly Vector4[] _rowMetadata = new Vector4[3];
-    private readonly TextInt[] _trace = new TextInt[ScopeRenderSegments.MaximumBins];
+    private readonly Vector2[] _trace = new Vector2[ScopeRenderSegments.MaximumBins];
     private readonly float[] _coverageSamples = new float[ScopeRenderSegments.MaximumBins];
     private readonly ScopeCalibrationStatistics[] _coverageStatistics = new ScopeCalibrationStatistics[ScopeRenderSegments.MaximumBins];
     private readonly float[] _coverageFade = new float[ScopeRenderSegments.MaximumBins];
@@ -109,15 +106,15 @@ public sealed class ScopeD3DRenderer : IDisposable
     private ScopeFrequencyTransform _traceMap;
     private int _first, _last;
     private uint _width, _height;
-    private ComputeContext? _textContext;
-    private Vortice.Direct2D1.ID2D1Bitmap1? _textTarget;
-    private DWriteFormat? _textFormat;
+    private ID2D1DeviceContext? _textContext;
+    private D2DBitmap? _textTarget;
+    private DWriteTextFormat? _textFormat;
     private D2DSolidColorBrush? _textBrush, _axisBrush;
     private D2DSolidColorBrush? _calloutLineBrush, _calloutPillBrush, _calloutTextBrush, _hoverTextBrush, _splitEdgeBrush, _rxTagBrush;
-    private DWriteFormat? _calloutFormat;
+    private DWriteTextFormat? _calloutFormat;
     private float _calloutDpi = 1f, _passbandLeftPx, _passbandRightPx;
     private uint _calloutAccent;
-    private DWriteFormat? _dxSpotFormat;
+    private DWriteTextFormat? _dxSpotFormat;
     private readonly D2DSolidColorBrush?[] _dxSpotAccentBrushes = new D2DSolidColorBrush?[11], _dxSpotTextBrushes = new D2DSolidColorBrush?[11], _dxSpotPlateBrushes = new D2DSolidColorBrush?[11];
     private uint _dxSpotAccent = uint.MaxValue;
     private float _dxSpotDpi = -1;
@@ -128,7 +125,7 @@ public sealed class ScopeD3DRenderer : IDisposable
     private ID3D11Buffer? _layerConstants;
     private ID3D11SamplerState? _layerSampler;
     private ID3D11Texture2D? _layerTraceTexture;
-    private Vortice.Direct3D11.ID3D11ShaderResourceView? _layerTraceView;
+    private ID3D11ShaderResourceView? _layerTraceView;
     private readonly ID3D11Texture2D?[] _layerEnergyTexture = new ID3D11Texture2D?[2], _layerBloomTexture = new ID3D11Texture2D?[2];
     private readonly ID3D11RenderTargetView?[] _layerEnergyTarget = new ID3D11RenderTargetView?[2], _layerBloomTarget = new ID3D11RenderTargetView?[2];
     private readonly ID3D11ShaderResourceView?[] _layerEnergyView = new ID3D11ShaderResourceView?[2], _layerBloomView = new ID3D11ShaderResourceView?[2];
@@ -230,7 +227,7 @@ public sealed class ScopeD3DRenderer : IDisposable
             var device = Keep(d2dFactory.CreateDevice(dxgi));
             _textContext = Keep(device.CreateDeviceContext(D2DDeviceContextOptions.None));
             using var writeFactory = Dw.DWriteCreateFactory<DWriteFactory>(DWriteFactoryType.Shared);
-            _textFormat = Keep(writeFactory.CreateTextFormat("Consolas", null, DWriteFont.Normal, DWriteStyle.Normal, DWriteStretch.Normal, 10f, "en-us"));
+            _textFormat = Keep(writeFactory.CreateTextFormat("Consolas", null, DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal, 10f, "en-us"));
             _textBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(.45f, .58f, .62f, 1f)));
             _axisBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(0.025f, 0.040f, 0.045f, 1.0f)));
             _calloutLineBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(0, 0, 0, 0)));
@@ -240,9 +237,9 @@ public sealed class ScopeD3DRenderer : IDisposable
             _hoverTextBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(1f, 1f, 1f, 1f)));
             _rxTagBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(.06f, .55f, .6f, .92f)));
             _splitEdgeBrush = Keep(_textContext.CreateSolidColorBrush(new Color4(.98f, .26f, .2f, .85f)));
-            _calloutFormat = Keep(writeFactory.CreateTextFormat("Consolas", null, DWriteFont.Normal, DWriteStyle.Normal, DWriteStretch.Normal, 10f, "en-us"));
-            _calloutFormat.TextAlignment = DWriteText.Center;
-            _calloutFormat.ParagraphAlignment = DWriteParagraph.Center;
+            _calloutFormat = Keep(writeFactory.CreateTextFormat("Consolas", null, DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal, 10f, "en-us"));
+            _calloutFormat.TextAlignment = DWriteTextAlignment.Center;
+            _calloutFormat.ParagraphAlignment = DWriteParagraphAlignment.Center;
             using var factory = DXGI.DXGI.CreateDXGIFactory1<IDXGIFactory2>();
             _swap = Keep(factory.CreateSwapChainForHwnd(_device, window, new SwapChainDescription1
             {
@@ -447,7 +444,7 @@ public sealed class ScopeD3DRenderer : IDisposable
             }
         }
         // The spectrum texture is re-uploaded only when new rows arrived.
-        if (newest != _sequence) fixed (TextInt* trace = _trace) _context.UpdateSubresource(_spectrum, 0, default, (IntPtr)trace, ScopeRenderSegments.MaximumBins * 8u, 0);
+        if (newest != _sequence) fixed (Vector2* trace = _trace) _context.UpdateSubresource(_spectrum, 0, default, (IntPtr)trace, ScopeRenderSegments.MaximumBins * 8u, 0);
         _sequence = newest;
         var now = (float)(DateTime.UtcNow - _epoch).TotalSeconds;
         var window = new ScopeFrequencyTransform(state.DisplayLeftHz, state.DisplaySpanHz);
@@ -577,7 +574,7 @@ public sealed class ScopeD3DRenderer : IDisposable
                 // brush.
                 _resources.Remove(_textFormat!); _textFormat!.Dispose();
                 using var textFactory = Dw.DWriteCreateFactory<DWriteFactory>(DWriteFactoryType.Shared);
-                _textFormat = Keep(textFactory.CreateTextFormat(FT710Remote.Themes.ThemeManager.UsesTsScope ? "Arial" : "Consolas", null, DWriteFont.Normal, DWriteStyle.Normal, DWriteStretch.Normal, 10f * dpi, "en-us")); _textFormat.ParagraphAlignment = DWriteParagraph.Center;
+                _textFormat = Keep(textFactory.CreateTextFormat(FT710Remote.Themes.ThemeManager.UsesTsScope ? "Arial" : "Consolas", null, DWriteFontWeight.Normal, DWriteFontStyle.Normal, DWriteFontStretch.Normal, 10f * dpi, "en-us")); _textFormat.ParagraphAlignment = DWriteParagraphAlignment.Center;
                 _textDpi = dpi; _textTsFont = FT710Remote.Themes.ThemeManager.UsesTsScope;
             }
             _textContext.BeginDraw();
@@ -638,10 +635,10 @@ public sealed class ScopeD3DRenderer : IDisposable
         {
             _resources.Remove(_calloutFormat!); _calloutFormat!.Dispose();
             using var textFactory = Dw.DWriteCreateFactory<DWriteFactory>(DWriteFactoryType.Shared);
-            _calloutFormat = Keep(textFactory.CreateTextFormat("Consolas", null, DWriteFont.Normal, DWriteStyle.Normal,
-                DWriteStretch.Normal, 10f * dpi, "en-us"));
-            _calloutFormat.TextAlignment = DWriteText.Center;
-            _calloutFormat.ParagraphAlignment = DWriteParagraph.Center;
+            _calloutFormat = Keep(textFactory.CreateTextFormat("Consolas", null, DWriteFontWeight.Normal, DWriteFontStyle.Normal,
+                DWriteFontStretch.Normal, 10f * dpi, "en-us"));
+            _calloutFormat.TextAlignment = DWriteTextAlignment.Center;
+            _calloutFormat.ParagraphAlignment = DWriteParagraphAlignment.Center;
             _calloutDpi = dpi;
         }
         if (accent != _calloutAccent)
@@ -673,8 +670,8 @@ public sealed class ScopeD3DRenderer : IDisposable
             return;
         _textContext!.BeginDraw();
         float stroke = Math.Max(1f, dpi);
-        _textContext.DrawLine(new TextInt(callout.LeaderStartX, callout.CenterY), new TextInt(callout.LeaderEndX, callout.CenterY), _calloutLineBrush!, stroke);
-        var rounded = new D2DRoundedRectangle(new FtRect(callout.TextLeft, callout.TextTop, callout.TextWidth, callout.TextHeight), 3f * dpi, 3f * dpi);
+        _textContext.DrawLine(new Vector2(callout.LeaderStartX, callout.CenterY), new Vector2(callout.LeaderEndX, callout.CenterY), _calloutLineBrush!, stroke);
+        var rounded = new D2DRoundedRectangle(new RectangleF(callout.TextLeft, callout.TextTop, callout.TextWidth, callout.TextHeight), 3f * dpi, 3f * dpi);
         _textContext.FillRoundedRectangle(rounded, _calloutPillBrush!);
         _textContext.DrawRoundedRectangle(rounded, _calloutLineBrush!, stroke * .75f);
         _textContext.DrawText(text, _calloutFormat!, new Rect(callout.TextLeft, callout.TextTop, callout.TextWidth, callout.TextHeight), _calloutTextBrush!);
@@ -692,7 +689,7 @@ public sealed class ScopeD3DRenderer : IDisposable
         if (layout is not { } pill)
             return;
         EnsureCalloutResources(dpi, state.CalloutAccentArgb);
-        var rounded = new D2DRoundedRectangle(new FtRect(pill.Left, pill.Top, pill.Width, pill.Height), 3f * dpi, 3f * dpi);
+        var rounded = new D2DRoundedRectangle(new RectangleF(pill.Left, pill.Top, pill.Width, pill.Height), 3f * dpi, 3f * dpi);
         _textContext!.BeginDraw();
         _textContext.FillRoundedRectangle(rounded, _calloutPillBrush!);
         _textContext.DrawRoundedRectangle(rounded, _calloutLineBrush!, Math.Max(1f, dpi) * .75f);
@@ -712,9 +709,9 @@ public sealed class ScopeD3DRenderer : IDisposable
             }
             using var textFactory = Dw.DWriteCreateFactory<DWriteFactory>(DWriteFactoryType.Shared);
             _dxSpotTsFont = tsText;
-            _dxSpotFormat = Keep(textFactory.CreateTextFormat(tsText ? "Arial" : "Segoe UI", null, DWriteFont.SemiBold, DWriteStyle.Normal, DWriteStretch.Normal, 8f * dpi, "en-us"));
-            _dxSpotFormat.TextAlignment = DWriteText.Center;
-            _dxSpotFormat.ParagraphAlignment = DWriteParagraph.Center;
+            _dxSpotFormat = Keep(textFactory.CreateTextFormat(tsText ? "Arial" : "Segoe UI", null, DWriteFontWeight.SemiBold, DWriteFontStyle.Normal, DWriteFontStretch.Normal, 8f * dpi, "en-us"));
+            _dxSpotFormat.TextAlignment = DWriteTextAlignment.Center;
+            _dxSpotFormat.ParagraphAlignment = DWriteParagraphAlignment.Center;
             _dxSpotDpi = dpi;
         }
         // Index 0 of each brush array is never filled. Slot 10 doubles as the flag that a full set
@@ -821,7 +818,7 @@ public sealed class ScopeD3DRenderer : IDisposable
                 // A segment's alpha can round to 0, which has no brush, so those segments are
                 // skipped.
                 int alpha = (int)MathF.Round(strength * (float)DxScopeOverlayLayout.MarkerOpacity((start + end) / 2));
-                if (alpha != 0) _textContext.DrawLine(new TextInt(frequencyX, markerTop + (markerBottom - markerTop) * start), new TextInt(frequencyX, markerTop + (markerBottom - markerTop) * end), _dxSpotAccentBrushes[alpha]!, Math.Max(1, dpi));
+                if (alpha != 0) _textContext.DrawLine(new Vector2(frequencyX, markerTop + (markerBottom - markerTop) * start), new Vector2(frequencyX, markerTop + (markerBottom - markerTop) * end), _dxSpotAccentBrushes[alpha]!, Math.Max(1, dpi));
             }
         }
         foreach (var spot in state.DxSpotOverlays!)
@@ -829,7 +826,7 @@ public sealed class ScopeD3DRenderer : IDisposable
             int strength = Math.Clamp((int)Math.Round(spot.Opacity * 10), 1, 10);
             var accent = _dxSpotAccentBrushes[strength]!; var text = _dxSpotTextBrushes[strength]!; var plate = _dxSpotPlateBrushes[strength]!;
             float left = (float)spot.Left * dpi, top = (float)spot.Top * dpi, width = (float)spot.Width * dpi, height = (float)spot.Height * dpi;
-            var rounded = new D2DRoundedRectangle(new FtRect(left, top, width, height), 2 * dpi, 2 * dpi);
+            var rounded = new D2DRoundedRectangle(new RectangleF(left, top, width, height), 2 * dpi, 2 * dpi);
             _textContext.FillRoundedRectangle(rounded, plate); _textContext.DrawRoundedRectangle(rounded, accent, Math.Max(.7f, dpi * .75f));
             _textContext.DrawText(spot.Spot.DxCall, _dxSpotFormat!, new Rect(left, top, width, height), text);
         }
