@@ -348,7 +348,7 @@ public sealed class ScopeD3DRenderer : IDisposable
         // loop does not run.
         for (long sequence = Math.Max(_sequence + 1, newest - ScopeHistoryBuffer.RowCapacity + 1); sequence <= newest; sequence++)
         {
-            var upstreamRow = sequence; if (!history.CopyRow(upstreamRow, _row, out var row)) { continue; }
+            if (!history.CopyRow(sequence, _row, out var row)) { continue; }
             if (sequence == newest) UploadLatencyMs = Math.Max(0, (DateTime.UtcNow - row.Timestamp).TotalMilliseconds);
             // Ring slot for a sequence number. Sequences start at 1, so sequence 1 lands in slot 0
             // and sequence RowCapacity + 1 wraps back to slot 0. The same formula is used when
@@ -393,9 +393,8 @@ public sealed class ScopeD3DRenderer : IDisposable
             // without audio detail are marked empty rather than keeping an older row's mapping.
             fixed (Vector4* metadata = _audioStripMeta) _context.UpdateSubresource(_audioStripMap, 0, new Box(0, slot, 0, 1, slot + 1, 1), (IntPtr)metadata, 16u, 0);
             _rowMetadata[0] = new(0, 0, row.FirstBin, row.LastBin);
-            var displayStats = row.Statistics;
-            _rowMetadata[1] = new((float)(row.Timestamp - _epoch).TotalSeconds, displayStats.P20, displayStats.Median, displayStats.P80);
-            _rowMetadata[2] = new(displayStats.P97, displayStats.Minimum, displayStats.Maximum, interpolate ? 1f : 0f);
+            _rowMetadata[1] = new((float)(row.Timestamp - _epoch).TotalSeconds, stats.P20, stats.Median, stats.P80);
+            _rowMetadata[2] = new(stats.P97, stats.Minimum, stats.Maximum, interpolate ? 1f : 0f);
             _mapLeftHz[slot] = row.LeftHz; _mapSpanHz[slot] = row.SpanHz; _stamps[slot] = _rowMetadata[1].X;
             // The first row only sets _latestTime. After that the row interval is clamped to
             // 0.02–0.5 s, so a stalled or bursty feed cannot blow up the scroll fraction or the
@@ -436,10 +435,9 @@ public sealed class ScopeD3DRenderer : IDisposable
                 ref var point = ref _trace[bin]; point.X = traceMapChanged ? _row[bin] : _trace[bin].X + (_row[bin] - _trace[bin].X) * alpha;
                 // Peak hold, falling at a rate scaled to the level window.
                 float holdFall = Math.Max(.18f, state.LevelHigh - state.LevelLow) * _frameSeconds / Math.Max(1, state.Peak);
-                ref var hold = ref _trace[bin];
                 // Peak 0 turns hold off (hold equals the row), and a rebuilt trace map restarts
                 // the hold from the current row.
-                hold.Y = traceMapChanged || state.Peak == 0 ? _row[bin]
+                point.Y = traceMapChanged || state.Peak == 0 ? _row[bin]
                     : crashing ? _trace[bin].Y - holdFall : Math.Max(_row[bin], _trace[bin].Y - holdFall);
             }
         }
@@ -611,8 +609,7 @@ public sealed class ScopeD3DRenderer : IDisposable
         {
             DrawDxSpotOverlays(state);
         }
-        long? hover = state.HoverFrequencyHz;
-        if (hover is { } hoverHz)
+        if (state.HoverFrequencyHz is { } hoverHz)
             DrawHoverFrequencyReadout(state, hoverHz);
         // The capture reads the back buffer before Present. With a flip-discard swap chain the
         // buffer's contents are not defined after presenting.
@@ -806,7 +803,7 @@ public sealed class ScopeD3DRenderer : IDisposable
             // Opacity maps to brush strengths 1–10; even a fully faded spot keeps strength 1.
             int strength = Math.Clamp((int)Math.Round(spot.Opacity * 10), 1, 10);
             float frequencyX = (float)spot.FrequencyX * dpi;
-            _ = spot.Left; float top = (float)spot.Top * dpi; _ = spot.Width; float height = (float)spot.Height * dpi;
+            float top = (float)spot.Top * dpi; float height = (float)spot.Height * dpi;
             const int markerSubdivisions = 16;
             // Bottom stops just above the seam.
             float markerBottom = _height * _seam * 0.95f;
@@ -1000,7 +997,7 @@ public sealed class ScopeD3DRenderer : IDisposable
     {
         // Fixed-cadence sub-stepping (≤12 ms): a frame hitch or a resume transient
         // must not wobble — or ring — the spring.
-        int steps = Math.Max(1, (int)Math.Ceiling((double)(dt / AnchorCatchUpStep)));
+        int steps = Math.Max(1, (int)Math.Ceiling(dt / AnchorCatchUpStep));
         float step = dt / steps;
         for (int i = 0; i < steps; i++)
         {
@@ -1337,10 +1334,9 @@ public sealed class ScopeD3DRenderer : IDisposable
         if (_txSolid)
             for (int bin = 0; bin < ScopeRenderSegments.MaximumBins; bin++) _layerTrace[bin].Z = state.LevelLow;
         _layerSpringReset = false;
-        var tx = state.TxFrame;
         // TX data is used only when keying and only with a frame holding at least MaximumBins bins
         // and a positive span. Otherwise TX rows and the TX map are cleared.
-        if (state.Transmitting && tx is { } txFrame && txFrame.Bins.Length >= ScopeRenderSegments.MaximumBins && txFrame.SpanHz > 0)
+        if (state.Transmitting && state.TxFrame is { } txFrame && txFrame.Bins.Length >= ScopeRenderSegments.MaximumBins && txFrame.SpanHz > 0)
         {
             float txWeight = 1 - MathF.Exp(-dt / TxLiveSeconds);
             for (int bin = 0; bin < ScopeRenderSegments.MaximumBins; bin++)
