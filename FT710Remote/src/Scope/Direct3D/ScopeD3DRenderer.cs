@@ -743,12 +743,12 @@ public sealed class ScopeD3DRenderer : IDisposable
         long low = state.CenteredPassband ? state.SplitTxHz - state.PassbandWidthHz / 2 : state.LowerSideband ? state.SplitTxHz - state.PassbandWidthHz : state.SplitTxHz;
         float x0 = FrequencyPixel(low, state.DisplayLeftHz, state.DisplaySpanHz, _width);
         float x1 = FrequencyPixel(low + state.PassbandWidthHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
-        float ledM = FrequencyPixel(state.SplitTxHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
+        float txMarkerX = FrequencyPixel(state.SplitTxHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
         if (x1 < 0f || x0 > _width) return;
         float dpi = Math.Max(1f, state.PixelsPerDip);
         _textContext!.BeginDraw();
         float w = 22f * dpi, h = 13f * dpi;
-        float tagLeft = Math.Clamp(ledM - w / 2, 0f, Math.Max(0, _width - w));
+        float tagLeft = Math.Clamp(txMarkerX - w / 2, 0f, Math.Max(0, _width - w));
         _textContext.FillRectangle(new Rect(tagLeft, 2 * dpi, w, h), _splitEdgeBrush!);
         _textContext.DrawText("TX", _textFormat!, new Rect(tagLeft + 4 * dpi, 1 * dpi, w, h), _calloutTextBrush!);
         float markerX = FrequencyPixel(state.MarkerHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
@@ -786,11 +786,11 @@ public sealed class ScopeD3DRenderer : IDisposable
             : state.LowerSideband ? state.SplitTxHz - state.PassbandWidthHz : state.SplitTxHz;
         float x0 = FrequencyPixel(low, state.DisplayLeftHz, state.DisplaySpanHz, _width);
         float x1 = FrequencyPixel(low + state.PassbandWidthHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
-        float hopX = FrequencyPixel(state.SplitTxHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
+        float txMarkerX = FrequencyPixel(state.SplitTxHz, state.DisplayLeftHz, state.DisplaySpanHz, _width);
         // Keeps the split passband at least 2 px wide around its centre, so a narrow passband at a
         // wide span stays visible.
         if (x1 - x0 < 2) { float centre = (x0 + x1) / 2; x0 = centre - 1; x1 = centre + 1; }
-        return new Vector4(x0, x1, hopX, 1);
+        return new Vector4(x0, x1, txMarkerX, 1);
     }
 
     private void DrawDxSpotOverlays(ScopeRenderState state)
@@ -1262,17 +1262,17 @@ public sealed class ScopeD3DRenderer : IDisposable
         float slowWeight = 1 - MathF.Exp(-dt / CalmSlowSeconds);
         for (int bin = 0; bin < ScopeRenderSegments.MaximumBins; bin++)
         {
-            float true_ = _trace[bin].X;
+            float smoothed = _trace[bin].X;
             if (_layerSpringReset)
             {
                 // The spring restarts at rest only on rebuilt maps.
-                _layerSpring[bin] = true_;
+                _layerSpring[bin] = smoothed;
                 _layerVelocity[bin] = 0;
                 _solidLive[bin] = _row[bin];
             }
             else
             {
-                SpringStep(ref _layerSpring[bin], ref _layerVelocity[bin], true_, dt, 5.5f, 1.9f);
+                SpringStep(ref _layerSpring[bin], ref _layerVelocity[bin], smoothed, dt, 5.5f, 1.9f);
             }
             if (liveFloor && _anchorReady)
             {
@@ -1300,15 +1300,15 @@ public sealed class ScopeD3DRenderer : IDisposable
                 float gap = _row[bin] - _solidLive[bin];
                 // Each glide holds on its own temporal weight; with live momentum,
                 // rows well above the median ride the longer weight less.
-                float lift_ = gap > 0 ? lift : relax;
+                float weight = gap > 0 ? lift : relax;
                 if (liveMomentum)
                 {
                     // The ramp runs from 2.5 to 5.5 sigmas above the median. Below it the glide
                     // uses the slow weight; above it, the normal rise or fall weight.
                     float signal = Math.Clamp(((Math.Max(_row[bin], _solidLive[bin]) - _calmMedian) / _calmSigma - CalmSignalLow) / 3, 0f, 1f);
-                    lift_ = slowWeight + (lift_ - slowWeight) * signal;
+                    weight = slowWeight + (weight - slowWeight) * signal;
                 }
-                _solidLive[bin] += gap * lift_;
+                _solidLive[bin] += gap * weight;
             }
             _layerTrace[bin] = new(_layerSpring[bin], _trace[bin].Y, _solidLive[bin], _layerVelocity[bin]);
         }
@@ -1357,9 +1357,9 @@ public sealed class ScopeD3DRenderer : IDisposable
             // Four-neighbour unsharp mask on the grass.
             for (int bin = 0; bin < ScopeRenderSegments.MaximumBins; bin++)
             {
-                float co = .25f * (_txLive[Math.Max(0, bin - 1)] + _txLive[Math.Min(ScopeRenderSegments.MaximumBins - 1, bin + 1)]
+                float blur = .25f * (_txLive[Math.Max(0, bin - 1)] + _txLive[Math.Min(ScopeRenderSegments.MaximumBins - 1, bin + 1)]
                     + _txLive[Math.Max(0, bin - 2)] + _txLive[Math.Min(ScopeRenderSegments.MaximumBins - 1, bin + 2)]);
-                _layerTrace[ScopeRenderSegments.MaximumBins + bin].X = Math.Clamp(_txLive[bin] + SolidPeakContrast * 4 * (_txLive[bin] - co), 0f, 1f);
+                _layerTrace[ScopeRenderSegments.MaximumBins + bin].X = Math.Clamp(_txLive[bin] + SolidPeakContrast * 4 * (_txLive[bin] - blur), 0f, 1f);
             }
         }
         fixed (Vector4* trace = _layerTrace) _context.UpdateSubresource(_layerTraceTexture, 0, default, (IntPtr)trace, ScopeRenderSegments.MaximumBins * 16u, 0);
