@@ -424,7 +424,7 @@ public sealed class ScopeD3DRenderer : IDisposable
                 // Share of bins that jumped well above the smoothed trace, ramped between 45% and
                 // 70% (0.45 + 0.25). Example: 60% surging gives (0.60 − 0.45) / 0.25 = 0.6; below
                 // 45% the result is 0.
-                float fraction = Math.Clamp((surging / (float)(_last - _first + 1) - CrashFractionStart) / .25f, 0f, 1f);
+                float fraction = Math.Clamp((surging / (float)(_last - _first + 1) - CrashFractionStart) / (CrashFractionFull - CrashFractionStart), 0f, 1f);
                 _crashCalm = Math.Max(_crashCalm, fraction);
                 // While a crash is detected, or its decaying hold is still above 0.3, peak hold
                 // only falls and does not latch the surge.
@@ -1305,7 +1305,7 @@ public sealed class ScopeD3DRenderer : IDisposable
                 {
                     // The ramp runs from 2.5 to 5.5 sigmas above the median. Below it the glide
                     // uses the slow weight; above it, the normal rise or fall weight.
-                    float signal = Math.Clamp(((Math.Max(_row[bin], _solidLive[bin]) - _calmMedian) / _calmSigma - CalmSignalLow) / 3, 0f, 1f);
+                    float signal = Math.Clamp(((Math.Max(_row[bin], _solidLive[bin]) - _calmMedian) / _calmSigma - CalmSignalLow) / (CalmSignalHigh - CalmSignalLow), 0f, 1f);
                     weight = slowWeight + (weight - slowWeight) * signal;
                 }
                 _solidLive[bin] += gap * weight;
@@ -1324,7 +1324,7 @@ public sealed class ScopeD3DRenderer : IDisposable
                 else
                 {
                     float gap = _solidLive[bin] - _calmMedian, noiseKnee = CalmKneeSigmas * _calmSigma;
-                    float signal = Math.Clamp(((_solidLive[bin] - _calmMedian) / _calmSigma - CalmSignalLow) / 3, 0f, 1f);
+                    float signal = Math.Clamp(((_solidLive[bin] - _calmMedian) / _calmSigma - CalmSignalLow) / (CalmSignalHigh - CalmSignalLow), 0f, 1f);
                     // Values near the median are pulled toward it by a soft knee of 0.8 sigma.
                     float calmed = _calmMedian + gap * MathF.Abs(gap) / (MathF.Abs(gap) + noiseKnee);
                     _layerTrace[bin].Z = calmed + signal * SolidPeakContrast * (_solidLive[bin] - blur);
