@@ -171,11 +171,10 @@ public sealed class RxRecordingViewModel : INotifyPropertyChanged, IDisposable
             if (temporary is null || !File.Exists(temporary) || new FileInfo(temporary).Length < 64) { if (temporary is not null) File.Delete(temporary); Status = $"RX recording stopped - no RX audio samples received. (chunks={_chunks}, bytes={_bytes})"; return; }
             // Only ASCII letters, digits, '-' and '/' survive; "  dl1abc " becomes "DL1ABC".
             string callsign = new(Callsign.Trim().ToUpperInvariant().Where(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '/').ToArray());
-            string folder = _folder;
             // The name uses the UTC start time, e.g. RX-20240101-120000-DL1ABC.wav, with a portable
             // callsign's '/' written as '_' (DL1ABC_P); an existing file of that name is overwritten
             // by the move.
-            string file = Path.Combine(folder, $"RX-{_started:yyyyMMdd-HHmmss}{(callsign.Length > 0 ? "-" + callsign.Replace('/', '_') : "")}.wav");
+            string file = Path.Combine(_folder, $"RX-{_started:yyyyMMdd-HHmmss}{(callsign.Length > 0 ? "-" + callsign.Replace('/', '_') : "")}.wav");
             File.Move(temporary, file, true);
             using var reader = new AudioFileReader(file);
             var item = new RxRecordingInfo(file, _started, reader.TotalTime.TotalSeconds, _recordFrequency, callsign);
